@@ -115,7 +115,7 @@ namespace EPiServer.Install.ElraRo
 			// With BaseName "rfc" this resolves to
 			// "EPiServer.Install.ElraRo.Resources.rfc2200.zip". GetManifestResourceStream
 			// returns null when no resource has that name.
-			Stream sourceFile = me.GetManifestResourceStream("EPiServer.Install.GarlaZa" + INSTALL_VERSION.Replace(".", "") + ".Resources." + this.BaseName + INSTALL_VERSION.Replace(".", "") + ".zip");
+			Stream sourceFile = me.GetManifestResourceStream("EPiServer.Install.ElraRo.Resources." + this.BaseName + INSTALL_VERSION.Replace(".", "") + ".zip");
 
 			// Make sure the framework files are unpacked in place.
 			progressForm.SetProgress(0, "Unpacking Required Framework Components...");
@@ -151,7 +151,7 @@ namespace EPiServer.Install.ElraRo
 
 			// Extract msiFileName to TEMP
 			Debug.LogInfo("Extracting MSI installer ...");
-			Stream sourceFile = this.GetType().Assembly.GetManifestResourceStream("EPiServer.Install.GarlaZa" + INSTALL_VERSION.Replace(".", "") + ".Resources." + msiFileName);
+			Stream sourceFile = this.GetType().Assembly.GetManifestResourceStream("EPiServer.Install.ElraRo.Resources." + msiFileName);
 			// FileMode.Create replaces any copy left in TEMP by an earlier run instead of failing.
 			FileStream targetFile = new FileStream(System.IO.Path.Combine(tempPath, msiFileName), FileMode.Create);
 
@@ -363,6 +363,42 @@ namespace EPiServer.Install.ElraRo
 		}
 
 		/// <summary>
+		/// Declares configuration/configSections/sectionGroup/section, creating each missing
+		/// level. configSections is created as the first child of configuration, as .NET requires.
+		/// An existing section element is left untouched, whatever its attributes.
+		/// </summary>
+		private void ConfigureConfigSection(XmlDataDocument doc, string sectionGroupName, string sectionName, string type, bool allowLocation, string allowDefinition)
+		{
+			XmlElement root = (XmlElement)doc.SelectSingleNode("child::configuration");
+
+			XmlElement configSections = (XmlElement)root.SelectSingleNode("child::configSections");
+			if (configSections == null)
+			{
+				configSections = doc.CreateElement("configSections");
+				root.PrependChild(configSections);
+			}
+
+			XmlElement sectionGroup = (XmlElement)configSections.SelectSingleNode(String.Format("child::sectionGroup[@name='{0}']", sectionGroupName));
+			if (sectionGroup == null)
+			{
+				sectionGroup = doc.CreateElement("sectionGroup");
+				sectionGroup.SetAttribute("name", sectionGroupName);
+				configSections.AppendChild(sectionGroup);
+			}
+
+			XmlElement section = (XmlElement)sectionGroup.SelectSingleNode(String.Format("child::section[@name='{0}']", sectionName));
+			if (section == null)
+			{
+				section = doc.CreateElement("section");
+				section.SetAttribute("name", sectionName);
+				section.SetAttribute("type", type);
+				section.SetAttribute("allowLocation", allowLocation ? "true" : "false");
+				section.SetAttribute("allowDefinition", allowDefinition);
+				sectionGroup.AppendChild(section);
+			}
+		}
+
+		/// <summary>
 		/// Ensures configuration/&lt;group&gt;/&lt;section&gt;/cacheExpirationProvider exists,
 		/// creating each missing level. An existing provider element is left untouched, whatever
 		/// its attributes.
@@ -507,6 +543,16 @@ namespace EPiServer.Install.ElraRo
 		}
 
 		/// <summary>
+		/// Records INSTALL_VERSION for the site in a text file named GARLAZA_VERSION_KEY in the
+		/// site folder. It is kept out of Web.config, which ExecuteInstall may save over.
+		/// </summary>
+		private void UpdateInstalledVersionIdentifier(string webPath)
+		{
+			Debug.LogInfoFormat("Recording version {0} in '{1}' ...", INSTALL_VERSION, webPath);
+			File.WriteAllText(Path.Combine(webPath, GARLAZA_VERSION_KEY), INSTALL_VERSION);
+		}
+
+		/// <summary>
 		/// The framework uses the Windows Event Log to write Diagnostic and Trace log messages to.
 		/// To make sure you can see the messages we need to make sure the EventLog has a source for
 		/// the .NET Framework log sources.
@@ -609,6 +655,13 @@ namespace EPiServer.Install.ElraRo
 			Debug.LogInfo("web.config passed validation.");
 		}
 
+		private XmlDataDocument LoadXmlDataDocumentFromFile(string fileName)
+		{
+			XmlDataDocument doc = new XmlDataDocument();
+			doc.Load(fileName);
+			return doc;
+		}
+
 		/// <summary>
 		/// Copy callback for the upgrade. It returns true for every file and only adds a binding
 		/// redirect as a side effect.
@@ -640,7 +693,7 @@ namespace EPiServer.Install.ElraRo
 		{
 			SelectSQLAndIISStep sqlIISStep = (SelectSQLAndIISStep)Wizard.GetStep("sqlserver");
 			string webPath = sqlIISStep.IISPath;
-			string webConfigFile = Path.Combine(webPath, "web.config");
+			string webConfigFile = Path.Combine(webPath, "Web.config");
 
 			XmlDataDocument webConfigDoc = LoadXmlDataDocumentFromFile(webConfigFile);
 
