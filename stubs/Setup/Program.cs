@@ -15,12 +15,17 @@ namespace Setup
 		public static void Main()
 		{
 			Application.EnableVisualStyles();
+			Application.Run(CreateWizard());
+		}
+
+		public static BaseWizard CreateWizard()
+		{
 			BaseWizard wizard = new BaseWizard();
 			wizard.AddStep("sqlserver", new SelectSQLAndIISStep());
 			wizard.AddStep("rfc_main", new MainStep());
 			wizard.AddStep("rfc_security", new SecurityStep());
 			wizard.Closer = new Closer(wizard);
-			Application.Run(wizard);
+			return wizard;
 		}
 	}
 }
