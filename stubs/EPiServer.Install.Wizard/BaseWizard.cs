@@ -151,6 +151,7 @@ namespace EPiServer.Install.Wizard
 			currentIndex = index;
 			for (int i = 0; i < steps.Count; i++)
 				steps[i].Visible = i == index;
+			panelSteps.Visible = index < steps.Count;
 			panelFinish.Visible = index == steps.Count;
 			buttonBack.Enabled = index > 0;
 			buttonNext.Enabled = index < steps.Count;
