@@ -115,14 +115,15 @@ namespace EPiServer.Install.ElraRo
 			// With BaseName "rfc" this resolves to
 			// "EPiServer.Install.ElraRo.Resources.rfc2200.zip". GetManifestResourceStream
 			// returns null when no resource has that name.
-			Stream sourceFile = me.GetManifestResourceStream("EPiServer.Install.ElraRo.Resources." + this.BaseName + INSTALL_VERSION.Replace(".", "") + ".zip");
-
-			// Make sure the framework files are unpacked in place.
-			progressForm.SetProgress(0, "Unpacking Required Framework Components...");
-			// The archive is unpacked under the key "rfc2200". ExecuteInstall and ExecuteUpgrade
-			// find the files again through GetSetupResourcePath with the same key, so both must be
-			// built the same way.
-			ResourceHandler.DeflateSetupResource(sourceFile, this.BaseName + INSTALL_VERSION.Replace(".", ""), progressForm);
+			using (Stream sourceFile = me.GetManifestResourceStream("EPiServer.Install.ElraRo.Resources." + this.BaseName + INSTALL_VERSION.Replace(".", "") + ".zip"))
+			{
+				// Make sure the framework files are unpacked in place.
+				progressForm.SetProgress(0, "Unpacking Required Framework Components...");
+				// The archive is unpacked under the key "rfc2200". ExecuteInstall and ExecuteUpgrade
+				// find the files again through GetSetupResourcePath with the same key, so both must
+				// be built the same way.
+				ResourceHandler.DeflateSetupResource(sourceFile, this.BaseName + INSTALL_VERSION.Replace(".", ""), progressForm);
+			}
 
 			// Make sure the event log source for this install is created.
 			this.CreateEventLogRootKeys();
@@ -151,23 +152,22 @@ namespace EPiServer.Install.ElraRo
 
 			// Extract msiFileName to TEMP
 			Debug.LogInfo("Extracting MSI installer ...");
-			Stream sourceFile = this.GetType().Assembly.GetManifestResourceStream("EPiServer.Install.ElraRo.Resources." + msiFileName);
+			using (Stream sourceFile = this.GetType().Assembly.GetManifestResourceStream("EPiServer.Install.ElraRo.Resources." + msiFileName))
 			// FileMode.Create replaces any copy left in TEMP by an earlier run instead of failing.
-			FileStream targetFile = new FileStream(System.IO.Path.Combine(tempPath, msiFileName), FileMode.Create);
-
-			byte[] buffer = new byte[8192];
-			int readCount;
-
-			do
+			using (FileStream targetFile = new FileStream(System.IO.Path.Combine(tempPath, msiFileName), FileMode.Create))
 			{
-				readCount = sourceFile.Read(buffer, 0, buffer.Length);
-				if (readCount > 0)
-				{
-					targetFile.Write(buffer, 0, readCount);
-				}
-			} while (readCount == buffer.Length);
+				byte[] buffer = new byte[8192];
+				int readCount;
 
-			targetFile.Close();
+				do
+				{
+					readCount = sourceFile.Read(buffer, 0, buffer.Length);
+					if (readCount > 0)
+					{
+						targetFile.Write(buffer, 0, readCount);
+					}
+				} while (readCount == buffer.Length);
+			}
 
 			// Execute it with msiexec /qn
 			Debug.LogInfoFormat("Executing MSI installer for '{0}' ...", System.IO.Path.Combine(tempPath, msiFileName));
@@ -175,13 +175,14 @@ namespace EPiServer.Install.ElraRo
 			// the middle of the wizard. The path is quoted because the TEMP folder may contain
 			// spaces.
 			ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo("msiexec.exe", "/i \"" + System.IO.Path.Combine(tempPath, msiFileName) + "\" /qn");
-			System.Diagnostics.Process process = System.Diagnostics.Process.Start(psi);
-
-			// Wait for termination
-			Debug.LogInfo("Waiting for MSI installer ...");
-			// Later steps must not run until the add-on is installed, so this call blocks for as
-			// long as msiexec runs.
-			process.WaitForExit();
+			using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(psi))
+			{
+				// Wait for termination
+				Debug.LogInfo("Waiting for MSI installer ...");
+				// Later steps must not run until the add-on is installed, so this call blocks for as
+				// long as msiexec runs.
+				process.WaitForExit();
+			}
 			Debug.LogInfo("MSI installer done!");
 		}
 
@@ -294,9 +295,10 @@ namespace EPiServer.Install.ElraRo
 				}
 			}
 
-			// Every edit below expects the <configuration> root. Without it nothing is changed or
-			// saved, and setup goes on to the database step.
-			XmlElement configElement = (XmlElement)webConfigDoc.SelectSingleNode("child::configuration");
+			// Every edit below expects the <configuration> root. Without it, or when the user chose to
+			// go on with a Web.config that could not be loaded, nothing is changed or saved, and
+			// setup goes on to the database step.
+			XmlElement configElement = webConfigDoc == null ? null : (XmlElement)webConfigDoc.SelectSingleNode("child::configuration");
 			if (configElement != null)
 			{
 				// This may write to a separate file named by connectionStrings/@configSource
@@ -352,11 +354,12 @@ namespace EPiServer.Install.ElraRo
 				// before execution.
 				replacementMappings["$adminuser$"] = EscapeSqlLiteral(securityStep.AdminUsername);
 				replacementMappings["$adminpassword$"] = EscapeSqlLiteral(securityStep.AdminPassword);
-				StreamReader reader = new StreamReader(sqlScript);
-				// Runs inside the caller's transaction. Commit or rollback, including for the
-				// other steps sharing it, is left to the caller.
-				helper.ExecuteNonQueryBatch(reader, transaction, replacementMappings);
-				reader.Close();
+				using (StreamReader reader = new StreamReader(sqlScript))
+				{
+					// Runs inside the caller's transaction. Commit or rollback, including for the
+					// other steps sharing it, is left to the caller.
+					helper.ExecuteNonQueryBatch(reader, transaction, replacementMappings);
+				}
 			}
 
 			progressForm.SetProgress(100);
@@ -499,7 +502,9 @@ namespace EPiServer.Install.ElraRo
 				}
 			}
 
-			XmlElement configElement = (XmlElement)webConfigDoc.SelectSingleNode("child::configuration");
+			// A Web.config that could not be loaded, and that the user chose to go on with, is left as
+			// it is.
+			XmlElement configElement = webConfigDoc == null ? null : (XmlElement)webConfigDoc.SelectSingleNode("child::configuration");
 			if (configElement != null)
 			{
 				// Unlike a fresh install, the upgrade does not touch the connection string, forms
@@ -533,10 +538,11 @@ namespace EPiServer.Install.ElraRo
 				DatabaseHelper helper = new DatabaseHelper();
 
 				progressForm.SetProgress(75, "Upgrading Tables and Stored Procedures...");
-				StreamReader reader = new StreamReader(sqlScript);
-				// The upgrade script gets no placeholder replacements, so it must not contain any.
-				helper.ExecuteNonQueryBatch(reader, transaction);
-				reader.Close();
+				using (StreamReader reader = new StreamReader(sqlScript))
+				{
+					// The upgrade script gets no placeholder replacements, so it must not contain any.
+					helper.ExecuteNonQueryBatch(reader, transaction);
+				}
 			}
 
 			progressForm.SetProgress(100);
@@ -564,9 +570,12 @@ namespace EPiServer.Install.ElraRo
 			try
 			{
 				Debug.LogInfo("Locating the path of .NET Framework...");
-				// If any key in this chain is missing, OpenSubKey returns null and the next call
-				// throws. The catch below reports that as a missing or broken framework.
-				netFrameworkPath = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft").OpenSubKey(".NETFramework").GetValue("InstallRoot").ToString();
+				// If the key is missing, OpenSubKey returns null and the next call throws. The catch
+				// below reports that as a missing or broken framework.
+				using (RegistryKey netFrameworkKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework"))
+				{
+					netFrameworkPath = netFrameworkKey.GetValue("InstallRoot").ToString();
+				}
 				Debug.LogInfo(string.Format(".NET Framework is installed to '{0}'", netFrameworkPath));
 			}
 			catch (Exception ex)
@@ -598,8 +607,7 @@ namespace EPiServer.Install.ElraRo
 					// The Application key is opened writable, which needs administrative rights.
 					// Any failure here is wrapped by the catch below.
 					RegistryKey eventLogWriteKey = 
-						Registry.LocalMachine.OpenSubKey("SYSTEM").OpenSubKey("CurrentControlSet").OpenSubKey("Services").OpenSubKey("EventLog")
-							.OpenSubKey("Application", true);
+						Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\EventLog\Application", true);
 
 					Debug.LogInfo(@"Creating Application Event log source Garlaza ...");
 					// An existing source key is reused. Its EventMessageFile is overwritten on
@@ -611,6 +619,7 @@ namespace EPiServer.Install.ElraRo
 					}
 
 					rootMd47SearchEngine.SetValue("EventMessageFile", eventMessagesFilePath);
+					rootMd47SearchEngine.Close();
 
 					Debug.LogInfo("Creating Application Event log source Garlaza Replication...");
 					RegistryKey rootDataSource = eventLogWriteKey.OpenSubKey("GarlaZa Replication", true);
@@ -620,6 +629,8 @@ namespace EPiServer.Install.ElraRo
 					}
 
 					rootDataSource.SetValue("EventMessageFile", eventMessagesFilePath);
+					rootDataSource.Close();
+					eventLogWriteKey.Close();
 				}
 			}
 			catch (Exception ex)
