@@ -612,24 +612,24 @@ namespace EPiServer.Install.ElraRo
 					Debug.LogInfo(@"Creating Application Event log source Garlaza ...");
 					// An existing source key is reused. Its EventMessageFile is overwritten on
 					// every run, so it always points at the file found above.
-					RegistryKey rootMd47SearchEngine = eventLogWriteKey.OpenSubKey("GarlaZa", true);
-					if (rootMd47SearchEngine == null)
+					RegistryKey garlaZaSourceKey = eventLogWriteKey.OpenSubKey("GarlaZa", true);
+					if (garlaZaSourceKey == null)
 					{
-						rootMd47SearchEngine = eventLogWriteKey.CreateSubKey("GarlaZa");
+						garlaZaSourceKey = eventLogWriteKey.CreateSubKey("GarlaZa");
 					}
 
-					rootMd47SearchEngine.SetValue("EventMessageFile", eventMessagesFilePath);
-					rootMd47SearchEngine.Close();
+					garlaZaSourceKey.SetValue("EventMessageFile", eventMessagesFilePath);
+					garlaZaSourceKey.Close();
 
 					Debug.LogInfo("Creating Application Event log source Garlaza Replication...");
-					RegistryKey rootDataSource = eventLogWriteKey.OpenSubKey("GarlaZa Replication", true);
-					if (rootDataSource == null)
+					RegistryKey replicationSourceKey = eventLogWriteKey.OpenSubKey("GarlaZa Replication", true);
+					if (replicationSourceKey == null)
 					{
-						rootDataSource = eventLogWriteKey.CreateSubKey("GarlaZa Replication");
+						replicationSourceKey = eventLogWriteKey.CreateSubKey("GarlaZa Replication");
 					}
 
-					rootDataSource.SetValue("EventMessageFile", eventMessagesFilePath);
-					rootDataSource.Close();
+					replicationSourceKey.SetValue("EventMessageFile", eventMessagesFilePath);
+					replicationSourceKey.Close();
 					eventLogWriteKey.Close();
 				}
 			}
@@ -824,10 +824,10 @@ namespace EPiServer.Install.ElraRo
 					XmlDataDocument docFromFile = LoadXmlDataDocumentFromFile(storedDocLocation);
 					// If the external file's root is not connectionStrings, the inline element in
 					// Web.config is edited instead.
-					XmlElement storedDocDoc = (XmlElement)docFromFile.SelectSingleNode("/connectionStrings");
-					if (storedDocDoc != null)
+					XmlElement storedConnectionStrings = (XmlElement)docFromFile.SelectSingleNode("/connectionStrings");
+					if (storedConnectionStrings != null)
 					{
-						connectionStrings = storedDocDoc;
+						connectionStrings = storedConnectionStrings;
 						doc = docFromFile;
 					}
 				}
@@ -1506,11 +1506,11 @@ namespace EPiServer.Install.ElraRo
 
 		private void AddMozillaBrowserCaps(XmlElement browserCapsElement, XmlDataDocument doc)
 		{
-			string windowsAuthVer1Match = @"^Mozilla/5\.0 \([^)]*\) (Gecko/[-\d]+)? (?'type'[^/\d]*)([\d]*)/(?'version'(?'major'\d+)(?'minor'\.\d+)(?'letters'\w*)).*";
-			string mozillaVer2Match = @"rv:(?'version'(?'major'\d+)(?'minor'\.\d+)(?'letters'\w*))";
+			string mozillaMatch = @"^Mozilla/5\.0 \([^)]*\) (Gecko/[-\d]+)? (?'type'[^/\d]*)([\d]*)/(?'version'(?'major'\d+)(?'minor'\.\d+)(?'letters'\w*)).*";
+			string mozillaVersionMatch = @"rv:(?'version'(?'major'\d+)(?'minor'\.\d+)(?'letters'\w*))";
 			string mozillaBetaMatch = @"^b";
 
-			if (browserCapsElement.SelectSingleNode(@"child::case[@match=""" + windowsAuthVer1Match + @"""]") == null)
+			if (browserCapsElement.SelectSingleNode(@"child::case[@match=""" + mozillaMatch + @"""]") == null)
 			{
 				Debug.LogInfo(@"Adding browser caps for Mozilla");
 				// <case match="^Mozilla/5\.0 \([^)]*\) (Gecko/[-\d]+)? (?'type'[^/\d]*)([\d]*)/(?'version'(?'major'\d+)(?'minor'\.\d+)(?'letters'\w*)).*">
@@ -1528,7 +1528,7 @@ namespace EPiServer.Install.ElraRo
 				//   xml=true
 				//   tagwriter=System.Web.UI.HtmlTextWriter
 				XmlElement caseNode = doc.CreateElement("case");
-				caseNode.SetAttribute("match", windowsAuthVer1Match);
+				caseNode.SetAttribute("match", mozillaMatch);
 				caseNode.InnerText = Environment.NewLine + @"browser=Gecko" +
 				                     Environment.NewLine + @"type=${type}" +
 				                     Environment.NewLine + @"frames=true" +
@@ -1550,7 +1550,7 @@ namespace EPiServer.Install.ElraRo
 				//     majorversion=${major}
 				//     minorversion=${minor}
 				XmlElement caseChild = doc.CreateElement("case");
-				caseChild.SetAttribute("match", mozillaVer2Match);
+				caseChild.SetAttribute("match", mozillaVersionMatch);
 				caseChild.InnerText = Environment.NewLine + @"version=${version}" +
 				                      Environment.NewLine + @"majorversion=${major}" +
 				                      Environment.NewLine + @"minorversion=${minor}" +
