@@ -93,10 +93,10 @@ namespace EPiServer.Install.ElraRo
 			{
 				// The admin account is listed only for a fresh install without replication. Only
 				// ExecuteInstall passes the admin credentials to its SQL script, and the upgrade
-				// script gets none. The flag passed below is therefore always true here.
+				// script gets none.
 				if (mainStep.InstallationAction == InstallationAction.Install)
 				{
-					overview.Add(new OverviewItem(String.Format("Administrator Username: {0}", securityStep.AdminUsername), mainStep.InstallationAction == InstallationAction.Install));
+					overview.Add(new OverviewItem(String.Format("Administrator Username: {0}", securityStep.AdminUsername), true));
 				}
 			}
 
